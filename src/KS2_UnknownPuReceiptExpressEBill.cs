@@ -7,6 +7,8 @@ using Torvoza.Common.Dal;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Torvoza.Core;
 using System.Data.Common;
+using Torvoza.Kingshop.Dal.KSCustomer;
+using Torvoza.Kingshop.Dal.Tool;
 
 namespace Torvoza.Kingshop.NewDal
 {
