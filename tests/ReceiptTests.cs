@@ -91,5 +91,120 @@ namespace Kingshop.Tests
             Assert.Equal("纯棉T恤", line["Goods_name"]);
             Assert.Equal("黑色", line["color"]);
         }
-    }
+    
+        private static int Count(string table, string id) =>
+            Convert.ToInt32(TestData.Scalar("SELECT COUNT(*) FROM " + table + " WHERE UnknownPuReceiptID = $1", id));
+
+        [Fact]
+        public void DeleteByIDRemovesANewReceiptWithItsLines()
+        {
+            string id = TestData.NewReceipt(("G00101M", 1), ("G00201L", 1));
+            Assert.Equal(0, receipt.DeleteByID(id, "tester").Code);
+            Assert.Equal(0, Count("KS2_UnknownPuReceipt", id));
+            Assert.Equal(0, Count("KS2_UnknownPuReceiptGoods", id));
+        }
+
+        [Fact]
+        public void DeleteByIDKeepsReceiptsInStatusTwoFourOrFive()
+        {
+            string id = TestData.NewReceipt(("G00101M", 1));
+            foreach (int status in new[] { 2, 4, 5 })
+            {
+                TestData.Exec("UPDATE KS2_UnknownPuReceipt SET StatusID = $2 WHERE UnknownPuReceiptID = $1", id, status);
+                Assert.Equal(0, receipt.DeleteByID(id, "tester").Code);
+                Assert.Equal(1, Count("KS2_UnknownPuReceipt", id));
+                Assert.Equal(1, Count("KS2_UnknownPuReceiptGoods", id));
+            }
+        }
+
+        [Fact]
+        public void RefusalReturnMovesOnlyANewReceiptToFour()
+        {
+            string id = TestData.NewReceipt(("G00101M", 1));
+            Assert.Equal(0, receipt.RefusalReturn(id).Code);
+            Assert.Equal(4, Head(id)["StatusID"]);
+
+            ResultOf(receipt.RefusalReturn(id), -1, "拒绝退货失败，请检查！");
+            Assert.Equal(4, Head(id)["StatusID"]);
+        }
+
+        private static void ResultOf(Torvoza.Core.ResultString result, int code, string message)
+        {
+            Assert.Equal(code, result.Code);
+            Assert.Equal(message, result.Result);
+        }
+
+        [Fact]
+        public void UpdateReturnLogisticsSetsTheReturnCourier()
+        {
+            string id = TestData.NewReceipt(("G00101M", 1));
+            receipt.UpdateReturnLogistics(id, "YTO");
+            Assert.Equal("圆通速递", Head(id)["ReturnLogisticsName"]);
+        }
+
+        [Fact]
+        public void ModifyPrintInfoTakesCourierAndWaybillForStatusThree()
+        {
+            string id = TestData.NewReceipt(("G00101M", 1));
+            TestData.Exec("UPDATE KS2_UnknownPuReceipt SET StatusID = 3 WHERE UnknownPuReceiptID = $1", id);
+            DataSet ds = new DataSet();
+            DataTable dt = ds.Tables.Add();
+            dt.Columns.Add("UnknownPuReceiptID");
+            dt.Columns.Add("LogisticsID");
+            dt.Columns.Add("ExpressNo");
+            dt.Rows.Add(id, "YTO", "YT0001");
+
+            Assert.Equal(0, receipt.ModifyPrintInfo(ds, "tester").Code);
+            DataRow head = Head(id);
+            Assert.Equal(4, head["StatusID"]);
+            Assert.Equal("YTO", head["ReturnLogisticsID"]);
+            Assert.Equal("YT0001", head["ReturnExpressNo"]);
+
+            ResultOf(receipt.ModifyPrintInfo(ds, "tester"), -1, "更新打印信息失败，请检查");
+        }
+
+        [Fact]
+        public void GetExpreePrintDataPrefersTheReturnWaybillOverTheEBill()
+        {
+            string id = TestData.NewReceipt(("G00101M", 1), ("G00101M", 2), ("G00201L", 1));
+            new KS2_UnknownPuReceiptExpressEBill().Save(id, "EB" + id, "杭州 西湖", "");
+
+            DataSet ds = receipt.GetExpreePrintData(id, "tester").Result;
+            DataRow head = Assert.Single(ds.Tables["KS2_Print"].Rows.Cast<DataRow>());
+            Assert.Equal("EB" + id, head["快递单"]);
+            Assert.Equal(4, Convert.ToInt32(head["订单数量"]));
+            DataRow[] goods = head.GetChildRows(ds.Relations[0]);
+            Assert.Equal(new[] { 3, 1 }, goods.OrderBy(r => r["条形码"]).Select(r => Convert.ToInt32(r["数量"])));
+            Assert.Equal("黑色", goods[0]["颜色说明"]);
+            Assert.Equal("纯棉T恤", goods.First(r => (string)r["货号"] == "G001")["货品名称"]);
+
+            TestData.Exec("UPDATE KS2_UnknownPuReceipt SET ReturnExpressNo = 'RET1' WHERE UnknownPuReceiptID = $1", id);
+            DataSet all = receipt.GetExpreePrintData("", "tester").Result;
+            Assert.Equal("RET1", all.Tables["KS2_Print"].Select("三无商品收退货单号 = '" + id + "'")[0]["快递单"]);
+            Assert.Equal(2, all.Tables["KS2_PrintGoods"].Select("三无商品收退货单号 = '" + id + "'").Length);
+        }
+
+        [Fact]
+        public void FindRelateRetailOrderShowsWhatOpenOrdersCanStillReturn()
+        {
+            string order = TestData.NewRetailOrder(5, 0, ("G00101M", 2), ("G00201L", 1), ("G00101S", 1));
+            string line = TestData.Scalar("SELECT AutoID FROM KS2_RetailOrderGoods WHERE RetailOrderID = $1 AND BarCode = 'G00201L'", order).ToString();
+            string full = TestData.Scalar("SELECT AutoID FROM KS2_RetailOrderGoods WHERE RetailOrderID = $1 AND BarCode = 'G00101S'", order).ToString();
+            TestData.Exec("INSERT INTO KS2_RenoticeApply VALUES ($1, $2, NULL, 1), ($1 || 'P', $2, NULL, 0)", "A" + order, order);
+            TestData.Exec("INSERT INTO KS2_RenoticeApplyGoods (RenoticeApplyID, KSAutoID, Quantity) VALUES ($1, $2::int, 1), ($1 || 'P', $3::int, 1)",
+                "A" + order, full, line);
+
+            DataTable found = receipt.FindRelateRetailOrder(TestData.Conditions(("Keyword", "buyer" + order + "  ")), "tester")
+                .Result.Tables["KS2_RelateRetailOrder"];
+            Assert.Equal(new[] { "G00101M", "G00201L" }, found.Rows.Cast<DataRow>().Select(r => (string)r["BarCode"]).OrderBy(b => b));
+            Assert.Equal(false, found.Rows[0]["Selected"]);
+
+            Assert.Equal(2, receipt.FindRelateRetailOrder(TestData.Conditions(("RetailOrderID", order), ("ExpressNo", "EX" + order)), "tester")
+                .Result.Tables[0].Rows.Count);
+            Assert.Empty(receipt.FindRelateRetailOrder(TestData.Conditions(("RetailOrderID", order), ("ExpressNo", "none")), "tester")
+                .Result.Tables[0].Rows);
+            foreach (string closed in new[] { TestData.NewRetailOrder(5, 1, ("G00101M", 2)), TestData.NewRetailOrder(4, 0, ("G00101M", 2)) })
+                Assert.Empty(receipt.FindRelateRetailOrder(TestData.Conditions(("RetailOrderID", closed)), "tester").Result.Tables[0].Rows);
+        }
+}
 }

@@ -67,6 +67,20 @@ namespace Kingshop.Tests
             return (string)ds.Tables[0].Rows[0]["UnknownPuReceiptID"];
         }
 
+        /// <summary>A retail order of the sample shop, with one line per sample barcode.</summary>
+        public static string NewRetailOrder(int operatorStatusID, int isMerge, params (string BarCode, int Quantity)[] lines)
+        {
+            string id = Unique("RO");
+            Exec("INSERT INTO KS2_RetailOrder VALUES ($1, 'KS01', $2, $3, 0, $4, '李四', '13900000000', '上海市', $5)",
+                id, operatorStatusID, isMerge, "buyer" + id, "EX" + id);
+            foreach (var (barCode, quantity) in lines)
+            {
+                Exec("INSERT INTO KS2_RetailOrderGoods (RetailOrderID, BarCode, Goods_No, ColorID, Long, Size, Quantity, DiscountPrice)"
+                    + " SELECT $1, BarCode, Goods_No, ColorID, Long, Size, $3, 88 FROM BarCode WHERE BarCode = $2", id, barCode, quantity);
+            }
+            return id;
+        }
+
         public static DataSet Conditions(params (string ID, string Data)[] rows)
         {
             DataSet ds = new DataSet();
