@@ -1537,20 +1537,18 @@ namespace Torvoza.Kingshop.NewDal
                     sbSql.Clear();
                     sbSql.AppendLine("SELECT a.UnknownPuReceiptID,b.Data,b.Name,'1' [Type] FROM KS2_UnknownPuReceipt a ");
                     sbSql.AppendLine("INNER JOIN " + tmpTableName + " c ON a.UnknownPuReceiptID=c.UnknownPuReceiptID");
-                    // Both branches join ChannelOptions on Warehouse_No. The Customer branch
-                    // matches only options filed under the warehouse number.
+                    // The Warehouse branch joins ChannelOptions on Warehouse_No, the Customer
+                    // branch on the receipt's Customer_ID.
                     sbSql.AppendLine("LEFT JOIN ChannelOptions b on a.Warehouse_No = b.ChannelID and  b.OptionType = 'Warehouse'");
-                    // IsUseAloneSFConfig is not in this list, so its value below comes only from
-                    // rows this query returns.
-                    sbSql.AppendLine("WHERE b.Name in ('SFUrl','AccessCode','CheckWork','CustID','ExpressType','CodBank')");
+                    sbSql.AppendLine("WHERE b.Name in ('IsUseAloneSFConfig','SFUrl','AccessCode','CheckWork','CustID','ExpressType','CodBank')");
                     sbSql.AppendLine("AND ISNULL(b.Data,'')<>''");
 
                     sbSql.AppendLine("UNION ALL");
 
                     sbSql.AppendLine("SELECT a.UnknownPuReceiptID,b.Data,b.Name,'2' [Type] FROM KS2_UnknownPuReceipt a ");
                     sbSql.AppendLine("INNER JOIN " + tmpTableName + " c ON a.UnknownPuReceiptID=c.UnknownPuReceiptID");
-                    sbSql.AppendLine("LEFT JOIN ChannelOptions b on a.Warehouse_No = b.ChannelID and  b.OptionType = 'Customer'");
-                    sbSql.AppendLine("WHERE b.Name in ('SFUrl','AccessCode','CheckWork','CustID','ExpressType','CodBank')");
+                    sbSql.AppendLine("LEFT JOIN ChannelOptions b on a.Customer_ID = b.ChannelID and  b.OptionType = 'Customer'");
+                    sbSql.AppendLine("WHERE b.Name in ('IsUseAloneSFConfig','SFUrl','AccessCode','CheckWork','CustID','ExpressType','CodBank')");
                     sbSql.AppendLine("AND ISNULL(b.Data,'')<>''");
 
                     using (DbCommand cmd = db.GetSqlStringCommand(sbSql.ToString()))
