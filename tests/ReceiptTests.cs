@@ -206,5 +206,43 @@ namespace Kingshop.Tests
             foreach (string closed in new[] { TestData.NewRetailOrder(5, 1, ("G00101M", 2)), TestData.NewRetailOrder(4, 0, ("G00101M", 2)) })
                 Assert.Empty(receipt.FindRelateRetailOrder(TestData.Conditions(("RetailOrderID", closed)), "tester").Result.Tables[0].Rows);
         }
+
+        [Fact]
+        public void AgreeStockInMakesTheWarehouseReceiptWithItsSizes()
+        {
+            string id = TestData.NewReceipt(("G00101M", 2), ("G00101L", 1));
+
+            Assert.Equal(1, receipt.AgreeStockIn(id, "tester").Code);
+            DataRow head = Head(id);
+            Assert.Equal(1, head["StatusID"]);
+            string pu = (string)head["PureceiptID"];
+            Assert.Matches("^PR[0-9]{10}$", pu);
+            Assert.Equal(new[] { "W01", "C01", "3", "tester", "0" },
+                TestData.Values("SELECT Warehouse_No, Customer_ID, Type, Operator, IsInclueTax FROM PuReceipt WHERE PureceiptID = $1", pu));
+            foreach (string goods in new[] { "PuReceiptGoods G INNER JOIN PuReceiptDetail D ON D.PureceiptGoodsID = G.PureceiptGoodsID",
+                "PuReceiptSSGoods G INNER JOIN PuReceiptSSDetail D ON D.PuReceiptSSGoodsID = G.PuReceiptSSGoodsID" })
+            {
+                Assert.Equal(new[] { "1", "G001", "3", "01", "", "0", "2", "1" },
+                    TestData.Values("SELECT COUNT(*) OVER (), G.Goods_No, G.Quantity, D.ColorID, D.Long, D.S1, D.S2, D.S3 FROM " + goods + " WHERE G.PureceiptID = $1", pu));
+            }
+
+            ResultOf(receipt.AgreeStockIn(id, "tester"), -1, "此三无商品收退货单不是未处理状态！");
+        }
+
+        [Fact]
+        public void DeleteByIDOfAnAgreedReceiptRemovesTheWarehouseReceipt()
+        {
+            string id = TestData.NewReceipt(("G00101M", 1));
+            receipt.AgreeStockIn(id, "tester");
+            string pu = (string)Head(id)["PureceiptID"];
+            string[] goodsIDs = TestData.Values("SELECT G.PureceiptGoodsID, S.PuReceiptSSGoodsID FROM PuReceiptGoods G, PuReceiptSSGoods S"
+                + " WHERE G.PureceiptID = $1 AND S.PureceiptID = $1", pu);
+
+            Assert.Equal(0, receipt.DeleteByID(id, "tester").Code);
+            Assert.Equal(new[] { "0", "0", "0", "0", "0", "0" }, TestData.Values("SELECT (SELECT COUNT(*) FROM PuReceipt WHERE PureceiptID = $1),"
+                + " (SELECT COUNT(*) FROM PuReceiptGoods WHERE PureceiptID = $1), (SELECT COUNT(*) FROM PuReceiptSSGoods WHERE PureceiptID = $1),"
+                + " (SELECT COUNT(*) FROM PuReceiptDetail WHERE PureceiptGoodsID = $2::int), (SELECT COUNT(*) FROM PuReceiptSSDetail WHERE PuReceiptSSGoodsID = $3::int),"
+                + " (SELECT COUNT(*) FROM KS2_UnknownPuReceipt WHERE PureceiptID = $1)", pu, goodsIDs[0], goodsIDs[1]));
+        }
 }
 }

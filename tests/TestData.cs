@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Linq;
 using Npgsql;
 using Torvoza.Kingshop.NewDal;
 using Xunit;
@@ -12,15 +13,25 @@ namespace Kingshop.Tests
     /// <summary>Rows for the tests, on the database of KINGSHOP_DB with the sample data.</summary>
     internal static class TestData
     {
-        public static object Scalar(string sql, params object[] args)
+        private static T Run<T>(string sql, object[] args, Func<NpgsqlCommand, T> run)
         {
             using var conn = new NpgsqlConnection(Environment.GetEnvironmentVariable("KINGSHOP_DB"));
             conn.Open();
             using var cmd = new NpgsqlCommand(sql, conn);
             foreach (object arg in args)
                 cmd.Parameters.Add(new NpgsqlParameter { Value = arg });
-            return cmd.ExecuteScalar();
+            return run(cmd);
         }
+
+        public static object Scalar(string sql, params object[] args) => Run(sql, args, cmd => cmd.ExecuteScalar());
+
+        /// <summary>The first row's values as text, null as "".</summary>
+        public static string[] Values(string sql, params object[] args) => Run(sql, args, cmd =>
+        {
+            using var reader = cmd.ExecuteReader();
+            reader.Read();
+            return Enumerable.Range(0, reader.FieldCount).Select(i => Convert.ToString(reader.GetValue(i))).ToArray();
+        });
 
         public static void Exec(string sql, params object[] args) => Scalar(sql, args);
 
