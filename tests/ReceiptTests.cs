@@ -1,6 +1,9 @@
 using System;
 using System.Data;
+using System.Data.Common;
 using System.Linq;
+using Microsoft.Practices.EnterpriseLibrary.Data;
+using Torvoza.Common.Dal;
 using Torvoza.Kingshop.NewDal;
 using Xunit;
 
@@ -243,6 +246,100 @@ namespace Kingshop.Tests
                 + " (SELECT COUNT(*) FROM PuReceiptGoods WHERE PureceiptID = $1), (SELECT COUNT(*) FROM PuReceiptSSGoods WHERE PureceiptID = $1),"
                 + " (SELECT COUNT(*) FROM PuReceiptDetail WHERE PureceiptGoodsID = $2::int), (SELECT COUNT(*) FROM PuReceiptSSDetail WHERE PuReceiptSSGoodsID = $3::int),"
                 + " (SELECT COUNT(*) FROM KS2_UnknownPuReceipt WHERE PureceiptID = $1)", pu, goodsIDs[0], goodsIDs[1]));
+        }
+
+        /// <summary>A receipt agreed into stock and then stocked in (status 2), as the warehouse leaves it.</summary>
+        private string StockedIn(string customerID, params (string BarCode, int Quantity)[] lines)
+        {
+            string id = TestData.NewReceipt(lines);
+            TestData.Exec("UPDATE KS2_UnknownPuReceipt SET Customer_ID = $2 WHERE UnknownPuReceiptID = $1", id, customerID);
+            receipt.AgreeStockIn(id, "tester");
+            TestData.Exec("UPDATE KS2_UnknownPuReceipt SET StatusID = 2 WHERE UnknownPuReceiptID = $1", id);
+            return id;
+        }
+
+        private static string OrderLine(string order, string barCode) =>
+            TestData.Scalar("SELECT AutoID FROM KS2_RetailOrderGoods WHERE RetailOrderID = $1 AND BarCode = $2", order, barCode).ToString();
+
+        [Fact]
+        public void RelateRetailOrderMakesAReturnNotice()
+        {
+            string order = TestData.NewRetailOrder(5, 0, ("G00101M", 3), ("G00201L", 1));
+            string id = StockedIn("C02", ("G00101M", 1));
+
+            Assert.Equal(0, receipt.RelateRetailOrder(order, id, "tester").Code);
+            DataRow head = Head(id);
+            Assert.Equal(5, head["StatusID"]);
+            string renotice = (string)head["RenoticeID"];
+            Assert.Matches("^RN[0-9]{10}$", renotice);
+            Assert.Equal(new[] { order, "W01", "C02", "顺丰速运", "tester" },
+                TestData.Values("SELECT RetailOrderID, Warehouse_No, Customer_ID, ReturnLogisticsName, Operator FROM Renotice WHERE RenoticeID = $1", renotice));
+            Assert.Equal(new[] { "G001", "1", "88.00", "0", "1", "0" }, TestData.Values("SELECT G.Goods_No, G.Quantity, G.DiscountPrice, D.S1, D.S2, D.S3"
+                + " FROM RenoticeGoods G INNER JOIN RenoticeDetail D ON D.RenoticeGoodsID = G.RenoticeGoodsID WHERE G.RenoticeID = $1", renotice));
+            string line = OrderLine(order, "G00101M");
+            Assert.Equal(new[] { "G00101M", line, "1" }, TestData.Values("SELECT BarCode, EOrderGoodsID, Quantity FROM KS2_ReturnRenotice WHERE RenoticeID = $1", renotice));
+            Assert.Equal(new[] { order, "1", line, "1" }, TestData.Values("SELECT A.RetailOrderID, A.Status, G.KSAutoID, G.Quantity"
+                + " FROM KS2_RenoticeApply A INNER JOIN KS2_RenoticeApplyGoods G ON G.RenoticeApplyID = A.RenoticeApplyID WHERE A.RenoticeID = $1", renotice));
+            Assert.Equal(new[] { renotice, order, "C01", "88.00" }, TestData.Values("SELECT P.RenoticeID, P.RetailOrderID, P.Customer_ID, G.BalancePrice"
+                + " FROM PuReceipt P INNER JOIN PuReceiptSSGoods G ON G.PureceiptID = P.PureceiptID WHERE P.PureceiptID = $1", head["PureceiptID"]));
+        }
+
+        [Fact]
+        public void RelateRetailOrderReusesAPendingApplyWhoseGoodsMatch()
+        {
+            string order = TestData.NewRetailOrder(5, 0, ("G00101M", 3));
+            string apply = "A" + order;
+            TestData.Exec("INSERT INTO KS2_RenoticeApply VALUES ($1, $2, $3, 0)", apply, order, "N" + order);
+            TestData.Exec("INSERT INTO KS2_RenoticeApplyGoods SELECT $1, NULL, BarCode, Goods_No, ColorID, Long, Size, 1 FROM BarCode WHERE BarCode = 'G00101M'", apply);
+            string id = StockedIn("C01", ("G00101M", 1));
+
+            Assert.Equal(0, receipt.RelateRetailOrder(order, id, "tester").Code);
+            Assert.Equal("N" + order, Head(id)["RenoticeID"]);
+            Assert.Equal(new[] { "1", "0" }, TestData.Values("SELECT Status, (SELECT COUNT(*) FROM Renotice WHERE RetailOrderID = $2) FROM KS2_RenoticeApply WHERE RenoticeApplyID = $1", apply, order));
+        }
+
+        [Fact]
+        public void RelateRetailOrderRefusesMoreThanTheOrderCanStillReturn()
+        {
+            string order = TestData.NewRetailOrder(5, 0, ("G00101M", 1));
+            string id = StockedIn("C01", ("G00101M", 2));
+
+            ResultOf(receipt.RelateRetailOrder(order, id, "tester"), -1, "零售订单可退货品信息和三无商品收退货单不一致，请检查！");
+            Assert.Equal(2, Head(id)["StatusID"]);
+            Assert.Equal(new[] { "0", "0" }, TestData.Values("SELECT (SELECT COUNT(*) FROM Renotice WHERE RetailOrderID = $1), (SELECT COUNT(*) FROM KS2_RenoticeApply WHERE RetailOrderID = $1)", order));
+        }
+
+        [Fact]
+        public void RelateRetailOrderOfAReceiptNotStockedInRollsBack()
+        {
+            string order = TestData.NewRetailOrder(5, 0, ("G00101M", 1));
+            string id = StockedIn("C01", ("G00101M", 1));
+            TestData.Exec("UPDATE KS2_UnknownPuReceipt SET StatusID = 1 WHERE UnknownPuReceiptID = $1", id);
+
+            ResultOf(receipt.RelateRetailOrder(order, id, "tester"), -1, "当前三无商品收退货单不是已入库状态，请检查！");
+            Assert.Equal(1, Head(id)["StatusID"]);
+            Assert.Equal("0", TestData.Scalar("SELECT Status FROM KS2_RenoticeApply WHERE RetailOrderID = $1", order).ToString());
+        }
+
+        [Fact]
+        public void GetReturnDataCountsALinkedNoticeAgainstTheOrder()
+        {
+            string order = TestData.NewRetailOrder(5, 0, ("G00101M", 3), ("G00201L", 1));
+            receipt.RelateRetailOrder(order, StockedIn("C01", ("G00101M", 1)), "tester");
+
+            Database db = DatabaseService.NewDatabase();
+            using (DbConnection conn = db.CreateConnection())
+            {
+                conn.Open();
+                string returnData = receipt.GetReturnData(db, conn, order);
+                using (DbCommand cmd = db.GetSqlStringCommand("SELECT BarCode, Quantity, DiscountPrice FROM [" + returnData + "] ORDER BY BarCode"))
+                {
+                    cmd.Connection = conn;
+                    DataTable dt = db.ExecuteDataSet(cmd).Tables[0];
+                    // Ordered 3, the notice's 1 and its taken apply's 1 are gone: 1 is left.
+                    Assert.Equal(new[] { "G00101M 1 88.00", "G00201L 1 88.00" }, dt.Rows.Cast<DataRow>().Select(r => string.Join(" ", r.ItemArray)));
+                }
+            }
         }
 }
 }
