@@ -50,6 +50,16 @@ namespace Kingshop.Tests
         }
 
         [Fact]
+        public void SaveNewThatFailsOnItsLinesLeavesNoHeader()
+        {
+            DataSet ds = TestData.NewReceiptData(("G00101M", 1), ("G00201L", 2));
+            ds.Tables[1].Rows[1]["AutoID"] = 1;
+
+            Assert.ThrowsAny<Exception>(() => receipt.Save(ds, false, "tester"));
+            Assert.Equal(0, Count("KS2_UnknownPuReceipt", (string)ds.Tables[0].Rows[0]["UnknownPuReceiptID"]));
+        }
+
+        [Fact]
         public void SaveModifiedChangesTheHeaderOnly()
         {
             string id = TestData.NewReceipt(("G00101M", 1));
@@ -69,9 +79,10 @@ namespace Kingshop.Tests
         public void FindAppliesEveryConditionWithData()
         {
             string id = TestData.NewReceipt(("G00101M", 1));
-            string expressNo = (string)Head(id)["ExpressNo"];
-            string today = DateTime.Now.ToString("yyyy-MM-dd");
-            string tomorrow = DateTime.Now.AddDays(1).ToString("yyyy-MM-dd");
+            DataRow head = Head(id);
+            string expressNo = (string)head["ExpressNo"];
+            string today = ((DateTime)head["CreateTime"]).ToString("yyyy-MM-dd");
+            string tomorrow = ((DateTime)head["CreateTime"]).AddDays(1).ToString("yyyy-MM-dd");
 
             DataTable found = receipt.Find(TestData.Conditions(("ExpressNo", expressNo), ("StateID", "0"), ("Remark", ""),
                 ("DateBegin", today), ("DateEnd", tomorrow)), "tester").Result.Tables["KS2_UnknownPuReceipt"];
