@@ -592,7 +592,7 @@ namespace Torvoza.Kingshop.NewDal
                     sbSql.AppendLine("INSERT INTO [" + newTableName2 + "](PureceiptGoodsID, Goods_No, Quantity, UnitPrice, BalancePrice");
                     sbSql.AppendLine("         , Explain)");
                     // ROW_NUMBER gives provisional goods IDs 1..n per goods and price. The detail
-                    // inserts below join back on Goods_No to pick them up.
+                    // inserts below join back on Goods_No and prices to pick them up.
                     sbSql.AppendLine("SELECT ROW_NUMBER() OVER ( ORDER BY B.Goods_No), B.Goods_No, sum(B.Quantity), B.UnitPrice, B.BalancePrice");
                     sbSql.AppendLine("         , '三无商品收退货'");
                     sbSql.AppendLine("FROM KS2_UnknownPuReceipt A ");
@@ -608,9 +608,8 @@ namespace Torvoza.Kingshop.NewDal
                     sbSql.AppendLine("FROM KS2_UnknownPuReceipt A");
                     sbSql.AppendLine("INNER JOIN KS2_UnknownPuReceiptGoods B ON A.UnknownPuReceiptID = B.UnknownPuReceiptID");
                     sbSql.AppendLine("INNER JOIN [" + rowTable + "] C ON B.AutoID = C.AutoID");
-                    // The join is by Goods_No only. A goods with two price rows joins both goods
-                    // rows, so its sizes appear under each.
-                    sbSql.AppendLine("INNER JOIN [" + newTableName2 + "] D ON D.Goods_No = C.Goods_No");
+                    // Each line joins the goods row of its own goods and prices.
+                    sbSql.AppendLine("INNER JOIN [" + newTableName2 + "] D ON D.Goods_No = C.Goods_No AND D.UnitPrice = B.UnitPrice AND D.BalancePrice = B.BalancePrice");
                     sbSql.AppendLine("WHERE A.UnknownPuReceiptID = @UnknownPuReceiptID");
                     sbSql.AppendLine(" Group by d.PureceiptGoodsID,c.Goods_No,c.ColorID, c.Long");
 
@@ -633,7 +632,7 @@ namespace Torvoza.Kingshop.NewDal
                     sbSql.AppendLine("FROM KS2_UnknownPuReceipt A ");
                     sbSql.AppendLine("INNER JOIN KS2_UnknownPuReceiptGoods B ON A.UnknownPuReceiptID = B.UnknownPuReceiptID");
                     sbSql.AppendLine("INNER JOIN [" + rowTable + "] C ON B.AutoID = C.AutoID");
-                    sbSql.AppendLine("INNER JOIN [" + newTableName4 + "] D ON D.Goods_No = C.Goods_No");
+                    sbSql.AppendLine("INNER JOIN [" + newTableName4 + "] D ON D.Goods_No = C.Goods_No AND D.UnitPrice = B.UnitPrice AND D.BalancePrice = B.BalancePrice");
                     sbSql.AppendLine("WHERE A.UnknownPuReceiptID = @UnknownPuReceiptID");
                     sbSql.AppendLine(" Group by d.PuReceiptSSGoodsID, c.Goods_No,c.ColorID, c.Long");
 

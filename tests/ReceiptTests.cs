@@ -222,9 +222,10 @@ namespace Kingshop.Tests
         }
 
         [Fact]
-        public void AgreeStockInMakesTheWarehouseReceiptWithItsSizes()
+        public void AgreeStockInGivesEachGoodsAndPriceRowItsOwnSizes()
         {
-            string id = TestData.NewReceipt(("G00101M", 2), ("G00101L", 1));
+            string id = TestData.NewReceipt(("G00101M", 2), ("G00101L", 1), ("G00102M", 1));
+            TestData.Exec("UPDATE KS2_UnknownPuReceiptGoods SET UnitPrice = 85, BalancePrice = 85 WHERE UnknownPuReceiptID = $1 AND BarCode = 'G00102M'", id);
 
             Assert.Equal(1, receipt.AgreeStockIn(id, "tester").Code);
             DataRow head = Head(id);
@@ -236,8 +237,8 @@ namespace Kingshop.Tests
             foreach (string goods in new[] { "PuReceiptGoods G INNER JOIN PuReceiptDetail D ON D.PureceiptGoodsID = G.PureceiptGoodsID",
                 "PuReceiptSSGoods G INNER JOIN PuReceiptSSDetail D ON D.PuReceiptSSGoodsID = G.PuReceiptSSGoodsID" })
             {
-                Assert.Equal(new[] { "1", "G001", "3", "01", "", "0", "2", "1" },
-                    TestData.Values("SELECT COUNT(*) OVER (), G.Goods_No, G.Quantity, D.ColorID, D.Long, D.S1, D.S2, D.S3 FROM " + goods + " WHERE G.PureceiptID = $1", pu));
+                Assert.Equal("G001 85.00 1 02 0 1 0; G001 99.00 3 01 0 2 1", TestData.Scalar("SELECT string_agg(concat_ws(' ', G.Goods_No, G.BalancePrice,"
+                    + " G.Quantity, D.ColorID || D.Long, D.S1, D.S2, D.S3), '; ' ORDER BY G.BalancePrice) FROM " + goods + " WHERE G.PureceiptID = $1", pu));
             }
 
             ResultOf(receipt.AgreeStockIn(id, "tester"), -1, "此三无商品收退货单不是未处理状态！");
