@@ -288,9 +288,7 @@ namespace Kingshop.Tests
                 TestData.Values("SELECT RetailOrderID, Warehouse_No, Customer_ID, ReturnLogisticsName, Operator FROM Renotice WHERE RenoticeID = $1", renotice));
             Assert.Equal(new[] { "G001", "1", "88.00", "0", "1", "0" }, TestData.Values("SELECT G.Goods_No, G.Quantity, G.DiscountPrice, D.S1, D.S2, D.S3"
                 + " FROM RenoticeGoods G INNER JOIN RenoticeDetail D ON D.RenoticeGoodsID = G.RenoticeGoodsID WHERE G.RenoticeID = $1", renotice));
-            string line = OrderLine(order, "G00101M");
-            Assert.Equal(new[] { "G00101M", line, "1" }, TestData.Values("SELECT BarCode, EOrderGoodsID, Quantity FROM KS2_ReturnRenotice WHERE RenoticeID = $1", renotice));
-            Assert.Equal(new[] { order, "1", line, "1" }, TestData.Values("SELECT A.RetailOrderID, A.Status, G.KSAutoID, G.Quantity"
+            Assert.Equal(new[] { order, "1", OrderLine(order, "G00101M"), "1" }, TestData.Values("SELECT A.RetailOrderID, A.Status, G.KSAutoID, G.Quantity"
                 + " FROM KS2_RenoticeApply A INNER JOIN KS2_RenoticeApplyGoods G ON G.RenoticeApplyID = A.RenoticeApplyID WHERE A.RenoticeID = $1", renotice));
             Assert.Equal(new[] { renotice, order, "C01", "88.00" }, TestData.Values("SELECT P.RenoticeID, P.RetailOrderID, P.Customer_ID, G.BalancePrice"
                 + " FROM PuReceipt P INNER JOIN PuReceiptSSGoods G ON G.PureceiptID = P.PureceiptID WHERE P.PureceiptID = $1", head["PureceiptID"]));

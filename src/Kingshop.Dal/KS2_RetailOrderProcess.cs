@@ -16,7 +16,7 @@ namespace Torvoza.Kingshop.Dal.RetailOrderProcess
         #region 零售订单退货
         /// <summary>
         /// 零售订单退货：由 RetailOrderData（订单行的退货商品）、ReturnInfo（退货物流）和 ReturnCompany（ID/Data：WAREHOUSE_NO、CUSTOMER_ID）
-        /// 在一个事务里生成退货通知单（Renotice、RenoticeGoods、RenoticeDetail）、它的 KS2_ReturnRenotice 行，
+        /// 在一个事务里生成退货通知单（Renotice、RenoticeGoods、RenoticeDetail），
         /// 以及带此通知单号、待处理（Status 0）的申请单 KS2_RenoticeApply 和它的商品，返回新的通知单号
         /// </summary>
         public string ReturnRetailOrder(DataSet ds, string userNo)
@@ -63,8 +63,6 @@ namespace Torvoza.Kingshop.Dal.RetailOrderProcess
                 sbSql.AppendLine("FROM (SELECT DENSE_RANK() OVER (ORDER BY Goods_No, UnitPrice, DiscountPrice) GoodsRank, Goods_No, ColorID, Long, Size, Quantity FROM [" + goodsTable + "]) A");
                 sbSql.AppendLine("INNER JOIN vGoodsSize V ON V.Goods_No = A.Goods_No AND V.Size = A.Size");
                 sbSql.AppendLine("GROUP BY A.GoodsRank, A.ColorID, A.Long");
-                sbSql.AppendLine("INSERT INTO KS2_ReturnRenotice (RenoticeID, BarCode, EOrderGoodsID, Quantity)");
-                sbSql.AppendLine("SELECT @RenoticeID, BarCode, EOrderGoodsID, SUM(Quantity) FROM [" + goodsTable + "] GROUP BY BarCode, EOrderGoodsID");
                 sbSql.AppendLine("INSERT INTO KS2_RenoticeApply (RenoticeApplyID, RetailOrderID, RenoticeID, Status)");
                 sbSql.AppendLine("VALUES (@RenoticeApplyID, @RetailOrderID, @RenoticeID, 0)");
                 sbSql.AppendLine("INSERT INTO KS2_RenoticeApplyGoods (RenoticeApplyID, KSAutoID, BarCode, Goods_No, ColorID, Long, Size, Quantity)");
