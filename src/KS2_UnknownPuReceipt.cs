@@ -798,14 +798,15 @@ namespace Torvoza.Kingshop.NewDal
 
 
                     sbSql.Length = 0;
-                    sbSql.AppendLine("SELECT B.KSAutoID,B.Quantity,A.RetailOrderID");
+                    sbSql.AppendLine("SELECT B.KSAutoID,SUM(B.Quantity) Quantity,A.RetailOrderID");
                     sbSql.AppendLine("INTO [" + newTable1 + "]");
                     sbSql.AppendLine("FROM KS2_RenoticeApply A");
                     sbSql.AppendLine("INNER JOIN KS2_RenoticeApplyGoods B ON A.RenoticeApplyID=B.RenoticeApplyID");
-                    sbSql.AppendLine("INNER JOIN [" + newTable + "] C ON A.RetailOrderID=C.RetailOrderID");
+                    sbSql.AppendLine("INNER JOIN [" + newTable + "] C ON B.KSAutoID=C.AutoID");
                     // Only Status 1 apply quantities count as already claimed against an order
-                    // line.
+                    // line, summed per line.
                     sbSql.AppendLine("WHERE A.[Status]=1");
+                    sbSql.AppendLine("GROUP BY B.KSAutoID,A.RetailOrderID");
                     using (DbCommand cmd = db.GetSqlStringCommand(sbSql.ToString()))
                     {
                         cmd.Connection = conn;

@@ -331,24 +331,47 @@ namespace Kingshop.Tests
             Assert.Equal("0", TestData.Scalar("SELECT Status FROM KS2_RenoticeApply WHERE RetailOrderID = $1", order).ToString());
         }
 
-        [Fact]
-        public void GetReturnDataCountsALinkedNoticeAgainstTheOrder()
+        /// <summary>The order's lines that GetReturnData still leaves to return, and those FindRelateRetailOrder shows.</summary>
+        private (string Left, string Shown) StillToReturn(string order)
         {
-            string order = TestData.NewRetailOrder(5, 0, ("G00101M", 3), ("G00201L", 1));
-            receipt.RelateRetailOrder(order, StockedIn("C01", ("G00101M", 1)), "tester");
-
             Database db = DatabaseService.NewDatabase();
             using (DbConnection conn = db.CreateConnection())
             {
                 conn.Open();
-                string returnData = receipt.GetReturnData(db, conn, order);
-                using (DbCommand cmd = db.GetSqlStringCommand("SELECT BarCode, Quantity, DiscountPrice FROM [" + returnData + "] ORDER BY BarCode"))
+                using (DbCommand cmd = db.GetSqlStringCommand("SELECT BarCode, Quantity FROM [" + receipt.GetReturnData(db, conn, order) + "] ORDER BY BarCode"))
                 {
                     cmd.Connection = conn;
-                    DataTable dt = db.ExecuteDataSet(cmd).Tables[0];
-                    // Ordered 3, the notice's 1 and its taken apply's 1 are gone: 1 is left.
-                    Assert.Equal(new[] { "G00101M 1 88.00", "G00201L 1 88.00" }, dt.Rows.Cast<DataRow>().Select(r => string.Join(" ", r.ItemArray)));
+                    DataTable left = db.ExecuteDataSet(cmd).Tables[0];
+                    DataTable shown = receipt.FindRelateRetailOrder(TestData.Conditions(("RetailOrderID", order)), "tester").Result.Tables[0];
+                    return (string.Join(" ", left.Rows.Cast<DataRow>().Select(r => r[0] + ":" + r[1])),
+                        string.Join(" ", shown.Rows.Cast<DataRow>().Select(r => r["BarCode"]).OrderBy(b => b)));
                 }
+            }
+        }
+
+        [Fact]
+        public void OneOrderLinkedTwiceInTurnCountsEachNoticeOnce()
+        {
+            string order = TestData.NewRetailOrder(5, 0, ("G00101S", 1), ("G00102M", 3), ("G00201M", 1));
+
+            Assert.Equal(0, receipt.RelateRetailOrder(order, StockedIn("C01", ("G00101S", 1), ("G00102M", 2), ("G00201M", 1)), "tester").Code);
+            Assert.Equal(("G00101S:0 G00102M:1 G00201M:0", "G00102M"), StillToReturn(order));
+            Assert.Equal(0, receipt.RelateRetailOrder(order, StockedIn("C01", ("G00102M", 1)), "tester").Code);
+            Assert.Equal(("G00101S:0 G00102M:0 G00201M:0", ""), StillToReturn(order));
+            ResultOf(receipt.RelateRetailOrder(order, StockedIn("C01", ("G00102M", 1)), "tester"), -1, "零售订单可退货品信息和三无商品收退货单不一致，请检查！");
+        }
+
+        [Fact]
+        public void FindRelateRetailOrderSumsTheClaimsOnALine()
+        {
+            string order = TestData.NewRetailOrder(5, 0, ("G00101M", 3), ("G00201L", 1));
+            string line = OrderLine(order, "G00101M");
+            foreach (string apply in new[] { "A", "B", "C" })
+            {
+                TestData.Exec("INSERT INTO KS2_RenoticeApply VALUES ($1, $2, NULL, 1)", apply + order, order);
+                TestData.Exec("INSERT INTO KS2_RenoticeApplyGoods (RenoticeApplyID, KSAutoID, Quantity) VALUES ($1, $2::int, 1)", apply + order, line);
+                // Two claims of 1 leave the line of 3 shown once; the third covers it.
+                Assert.Equal(apply == "C" ? "G00201L" : "G00101M G00201L", StillToReturn(order).Shown);
             }
         }
 }
