@@ -205,8 +205,8 @@ namespace Torvoza.Kingshop.NewDal
                     sbSql.AppendLine("                      , DeliveryDistrict= B.DeliveryDistrict");
                     sbSql.AppendLine("                      , DeliveryAddress = B.DeliveryAddress");
                     sbSql.AppendLine("                      , Remark          = B.Remark");
-                    // On modify only header fields change, keyed by UnknownPuReceiptID. Status,
-                    // warehouse receipt and return courier are copied from the supplied row.
+                    // On modify the header fields, status included, are copied from the supplied
+                    // row, keyed by UnknownPuReceiptID. The goods lines follow below.
                     sbSql.AppendLine("                      , UpdateTime      = getdate()");
                     sbSql.AppendLine(" FROM KS2_UnknownPuReceipt A INNER JOIN [" + sqlExp + "] B ON A.UnknownPuReceiptID = B.UnknownPuReceiptID");
                 }
@@ -225,15 +225,16 @@ namespace Torvoza.Kingshop.NewDal
                     cmd.Transaction = tran;
                     cmd.ExecuteNonQuery();
                 }
-                // Goods lines are written only for new bills. On modify sbSql still holds the
-                // header UPDATE, and nothing here writes the goods lines.
-                if (!isModify)
+                // Goods lines: on modify the bill's stored lines are deleted first, and the
+                // supplied lines are inserted in their place.
+                sbSql.Length = 0;
+                if (isModify)
                 {
-                    sbSql.Length = 0;
-                    sbSql.AppendLine("INSERT INTO KS2_UnknownPuReceiptGoods (AutoID,UnknownPuReceiptID, BarCode, Goods_No, ColorID, Long, Size, Quantity, UnitPrice, BalancePrice, TotalFee)");
-                    sbSql.AppendLine("SELECT AutoID,UnknownPuReceiptID, BarCode, Goods_No, ColorID, Long, Size, Quantity, UnitPrice, BalancePrice, TotalFee");
-                    sbSql.AppendLine(" FROM [" + sqlExpDetail + "]");
+                    sbSql.AppendLine("DELETE FROM KS2_UnknownPuReceiptGoods WHERE UnknownPuReceiptID IN (SELECT UnknownPuReceiptID FROM [" + sqlExp + "])");
                 }
+                sbSql.AppendLine("INSERT INTO KS2_UnknownPuReceiptGoods (AutoID,UnknownPuReceiptID, BarCode, Goods_No, ColorID, Long, Size, Quantity, UnitPrice, BalancePrice, TotalFee)");
+                sbSql.AppendLine("SELECT AutoID,UnknownPuReceiptID, BarCode, Goods_No, ColorID, Long, Size, Quantity, UnitPrice, BalancePrice, TotalFee");
+                sbSql.AppendLine(" FROM [" + sqlExpDetail + "]");
                 using (DbCommand cmd = db.GetSqlStringCommand(sbSql.ToString()))
                 {
                     cmd.Connection = conn;

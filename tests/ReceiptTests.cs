@@ -60,19 +60,20 @@ namespace Kingshop.Tests
         }
 
         [Fact]
-        public void SaveModifiedChangesTheHeaderOnly()
+        public void SaveModifiedWritesTheHeaderAndTheGoodsLines()
         {
-            string id = TestData.NewReceipt(("G00101M", 1));
+            string id = TestData.NewReceipt(("G00101M", 1), ("G00201L", 1));
             DataSet ds = receipt.SelectByID(id).Result;
             ds.Tables[0].Rows[0]["Remark"] = "changed";
             ds.Tables[0].Rows[0]["Phone"] = "13600000000";
             ds.Tables[1].Rows[0]["Quantity"] = 5;
+            ds.Tables[1].Rows.RemoveAt(1);
             receipt.Save(ds, true, "tester");
 
             DataSet read = receipt.SelectByID(id).Result;
             Assert.Equal("changed", read.Tables[0].Rows[0]["Remark"]);
             Assert.Equal("13600000000", read.Tables[0].Rows[0]["Phone"]);
-            Assert.Equal(1, read.Tables[1].Rows[0]["Quantity"]);
+            Assert.Equal("G00101M 5", string.Join("; ", read.Tables[1].Rows.Cast<DataRow>().Select(r => r["BarCode"] + " " + r["Quantity"])));
         }
 
         [Fact]
