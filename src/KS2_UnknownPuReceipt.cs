@@ -1135,8 +1135,9 @@ namespace Torvoza.Kingshop.NewDal
                 }
                 sbSql.Length = 0;
                 // Supplier-return prices are reset to the order's discount price per goods,
-                // colour, long and size. Zero rows updated rolls everything back.
-                sbSql.AppendLine("UPDATE PuReceiptSSGoods SET BalancePrice = C.DiscountPrice");
+                // colour, long and size; a line the order lacks keeps its price. Zero rows
+                // updated rolls everything back.
+                sbSql.AppendLine("UPDATE PuReceiptSSGoods SET BalancePrice = ISNULL(C.DiscountPrice, A.BalancePrice)");
                 sbSql.AppendLine("FROM PuReceiptSSGoods A");
                 sbSql.AppendLine("INNER JOIN [" + tempRowTable + "] B ON A.PuReceiptSSGoodsID = B.PuReceiptSSGoodsID");
                 sbSql.AppendLine("LEFT JOIN KS2_RetailOrderGoods C ON B.Goods_No = C.Goods_No AND B.ColorID = C.ColorID AND B.Long = C.Long AND B.[Size] = C.[Size] AND C.RetailOrderID = @RetailOrderID");

@@ -301,12 +301,14 @@ namespace Kingshop.Tests
             string order = TestData.NewRetailOrder(5, 0, ("G00101M", 3));
             string apply = "A" + order;
             TestData.Exec("INSERT INTO KS2_RenoticeApply VALUES ($1, $2, $3, 0)", apply, order, "N" + order);
-            TestData.Exec("INSERT INTO KS2_RenoticeApplyGoods SELECT $1, NULL, BarCode, Goods_No, ColorID, Long, Size, 1 FROM BarCode WHERE BarCode = 'G00101M'", apply);
-            string id = StockedIn("C01", ("G00101M", 1));
+            TestData.Exec("INSERT INTO KS2_RenoticeApplyGoods SELECT $1, NULL, BarCode, Goods_No, ColorID, Long, Size, 1 FROM BarCode WHERE BarCode IN ('G00101M', 'G00201L')", apply);
+            string id = StockedIn("C01", ("G00101M", 1), ("G00201L", 1));
 
             Assert.Equal(0, receipt.RelateRetailOrder(order, id, "tester").Code);
             Assert.Equal("N" + order, Head(id)["RenoticeID"]);
             Assert.Equal(new[] { "1", "0" }, TestData.Values("SELECT Status, (SELECT COUNT(*) FROM Renotice WHERE RetailOrderID = $2) FROM KS2_RenoticeApply WHERE RenoticeApplyID = $1", apply, order));
+            // The goods the order lacks keeps its own supplier-return price.
+            Assert.Equal("G001 88.00; G002 99.00", TestData.Scalar("SELECT string_agg(Goods_No || ' ' || BalancePrice, '; ' ORDER BY Goods_No) FROM PuReceiptSSGoods WHERE PureceiptID = $1", Head(id)["PureceiptID"]));
         }
 
         [Fact]
