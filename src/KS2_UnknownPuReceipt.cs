@@ -856,6 +856,7 @@ namespace Torvoza.Kingshop.NewDal
             result.Code = 0;
             result.Result = string.Empty;
             bool isReplace = true;
+            bool isCommitted = false;
             string renoticeID = string.Empty;
             int iSizeCount = Torvoza.Common.Dal.Commons.GetSizeCount();
             string sSizes = Torvoza.Common.Dal.Commons.GetListSizeString(iSizeCount, "", false);
@@ -998,7 +999,7 @@ namespace Torvoza.Kingshop.NewDal
                         dsData.Tables.Remove(dsData.Tables[2]);
                         dsData.Tables.Add(dta);
                         // The return notice is created through its own call before the transaction
-                        // below opens. Rolling back that transaction does not undo it.
+                        // below opens. If the link does not commit, the finally block deletes it.
                         renoticeID = new KS2_RetailOrderProcess().ReturnRetailOrder(dsData, userNo);
                     }
 
@@ -1158,6 +1159,7 @@ namespace Torvoza.Kingshop.NewDal
                 
                 #endregion
                 tran.Commit();
+                isCommitted = true;
 
                 return result;
             }
@@ -1174,7 +1176,10 @@ namespace Torvoza.Kingshop.NewDal
                 {
                     conn.Close();
                 }
-
+                if (isReplace && !isCommitted && !string.IsNullOrEmpty(renoticeID))
+                {
+                    new KS2_RetailOrderProcess().DeleteReturnNotice(renoticeID);
+                }
             }
         }
 

@@ -331,7 +331,8 @@ namespace Kingshop.Tests
 
             ResultOf(receipt.RelateRetailOrder(order, id, "tester"), -1, "当前三无商品收退货单不是已入库状态，请检查！");
             Assert.Equal(1, Head(id)["StatusID"]);
-            Assert.Equal("0", TestData.Scalar("SELECT Status FROM KS2_RenoticeApply WHERE RetailOrderID = $1", order).ToString());
+            Assert.Equal(new[] { "0", "0", "0" }, TestData.Values("SELECT (SELECT COUNT(*) FROM Renotice WHERE RetailOrderID = $1), (SELECT COUNT(*) FROM KS2_RenoticeApply WHERE RetailOrderID = $1),"
+                + " (SELECT COUNT(*) FROM RenoticeGoods G LEFT JOIN Renotice N ON N.RenoticeID = G.RenoticeID WHERE N.RenoticeID IS NULL)", order));
         }
 
         /// <summary>The order's lines that GetReturnData still leaves to return, and those FindRelateRetailOrder shows.</summary>

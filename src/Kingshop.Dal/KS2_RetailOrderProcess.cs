@@ -102,6 +102,48 @@ namespace Torvoza.Kingshop.Dal.RetailOrderProcess
                     conn.Close();
             }
         }
+
+        /// <summary>
+        /// 删除 ReturnRetailOrder 生成的退货通知单，连同它的商品、尺码明细、申请单和申请单商品，在一个事务里
+        /// </summary>
+        public void DeleteReturnNotice(string renoticeID)
+        {
+            StringBuilder sbSql = new StringBuilder();
+            Database db = DatabaseService.NewDatabase();
+            DbConnection conn = null;
+            DbTransaction tran = null;
+            try
+            {
+                conn = db.CreateConnection();
+                conn.Open();
+                tran = conn.BeginTransaction();
+                sbSql.AppendLine("DELETE FROM RenoticeDetail WHERE RenoticeGoodsID IN (SELECT RenoticeGoodsID FROM RenoticeGoods WHERE RenoticeID = @RenoticeID)");
+                sbSql.AppendLine("DELETE FROM RenoticeGoods WHERE RenoticeID = @RenoticeID");
+                sbSql.AppendLine("DELETE FROM Renotice WHERE RenoticeID = @RenoticeID");
+                sbSql.AppendLine("DELETE FROM KS2_RenoticeApplyGoods WHERE RenoticeApplyID IN (SELECT RenoticeApplyID FROM KS2_RenoticeApply WHERE RenoticeID = @RenoticeID)");
+                sbSql.AppendLine("DELETE FROM KS2_RenoticeApply WHERE RenoticeID = @RenoticeID");
+                using (DbCommand cmd = db.GetSqlStringCommand(sbSql.ToString()))
+                {
+                    cmd.Connection = conn;
+                    cmd.Transaction = tran;
+                    db.AddInParameter(cmd, "RenoticeID", DbType.AnsiString, renoticeID);
+                    cmd.ExecuteNonQuery();
+                }
+                tran.Commit();
+            }
+            catch (Exception ex)
+            {
+                Log.Instance.SaveLog("KS2_RetailOrderProcess(DeleteReturnNotice)", ex, sbSql.ToString());
+                if (tran != null)
+                    tran.Rollback();
+                throw;
+            }
+            finally
+            {
+                if (conn != null)
+                    conn.Close();
+            }
+        }
         #endregion
     }
 }
