@@ -1589,20 +1589,20 @@ namespace Torvoza.Kingshop.NewDal
                     // the customer value. OrderBy is stable, so rows with the same Type keep their
                     // query order.
                     List<DataRow> ltData = i.OrderBy(s => s["UnknownPuReceiptID"]).OrderBy(s => s["Type"]).ToList();
-                    drTemp["IsUseAloneSFConfig"] = ltData.FirstOrDefault(s => UstomConvert.ToString(s["Name"]) == "IsUseAloneSFConfig"
-                                                                    && !string.IsNullOrEmpty(UstomConvert.ToString(s["Data"])))?["Data"];
-                    drTemp["SFUrl"] = ltData.FirstOrDefault(s => UstomConvert.ToString(s["Name"]) == "SFUrl"
-                                                                    && !string.IsNullOrEmpty(UstomConvert.ToString(s["Data"])))?["Data"];
-                    drTemp["AccessCode"] = ltData.FirstOrDefault(s => UstomConvert.ToString(s["Name"]) == "AccessCode"
-                                                                    && !string.IsNullOrEmpty(UstomConvert.ToString(s["Data"])))?["Data"];
-                    drTemp["CheckWork"] = ltData.FirstOrDefault(s => UstomConvert.ToString(s["Name"]) == "CheckWork"
-                                                                    && !string.IsNullOrEmpty(UstomConvert.ToString(s["Data"])))?["Data"];
-                    drTemp["CustID"] = ltData.FirstOrDefault(s => UstomConvert.ToString(s["Name"]) == "CustID"
-                                                                    && !string.IsNullOrEmpty(UstomConvert.ToString(s["Data"])))?["Data"];
-                    drTemp["ExpressType"] = ltData.FirstOrDefault(s => UstomConvert.ToString(s["Name"]) == "ExpressType"
-                                                                    && !string.IsNullOrEmpty(UstomConvert.ToString(s["Data"])))?["Data"];
-                    drTemp["CodBank"] = ltData.FirstOrDefault(s => UstomConvert.ToString(s["Name"]) == "CodBank"
-                                                                    && !string.IsNullOrEmpty(UstomConvert.ToString(s["Data"])))?["Data"];
+                    drTemp["IsUseAloneSFConfig"] = ltData.FirstOrDefault(s => CustomConvert.ToString(s["Name"]) == "IsUseAloneSFConfig"
+                                                                    && !string.IsNullOrEmpty(CustomConvert.ToString(s["Data"])))?["Data"];
+                    drTemp["SFUrl"] = ltData.FirstOrDefault(s => CustomConvert.ToString(s["Name"]) == "SFUrl"
+                                                                    && !string.IsNullOrEmpty(CustomConvert.ToString(s["Data"])))?["Data"];
+                    drTemp["AccessCode"] = ltData.FirstOrDefault(s => CustomConvert.ToString(s["Name"]) == "AccessCode"
+                                                                    && !string.IsNullOrEmpty(CustomConvert.ToString(s["Data"])))?["Data"];
+                    drTemp["CheckWork"] = ltData.FirstOrDefault(s => CustomConvert.ToString(s["Name"]) == "CheckWork"
+                                                                    && !string.IsNullOrEmpty(CustomConvert.ToString(s["Data"])))?["Data"];
+                    drTemp["CustID"] = ltData.FirstOrDefault(s => CustomConvert.ToString(s["Name"]) == "CustID"
+                                                                    && !string.IsNullOrEmpty(CustomConvert.ToString(s["Data"])))?["Data"];
+                    drTemp["ExpressType"] = ltData.FirstOrDefault(s => CustomConvert.ToString(s["Name"]) == "ExpressType"
+                                                                    && !string.IsNullOrEmpty(CustomConvert.ToString(s["Data"])))?["Data"];
+                    drTemp["CodBank"] = ltData.FirstOrDefault(s => CustomConvert.ToString(s["Name"]) == "CodBank"
+                                                                    && !string.IsNullOrEmpty(CustomConvert.ToString(s["Data"])))?["Data"];
                     dtRetSFConfig.Rows.Add(drTemp);
                 }
                 return dtRetSFConfig;

@@ -2,7 +2,7 @@ using Torvoza.Common.Dal;
 
 namespace Torvoza.Kingshop.Commons
 {
-    public static class UstomConvert
+    public static class CustomConvert
     {
         /// <summary>
         /// null 和 DBNull 转为 ""
