@@ -495,13 +495,13 @@ namespace Torvoza.Kingshop.NewDal
                     //收退货商品sql
                     int count = Torvoza.Common.Dal.Commons.GetSizeCount();
                     string sSizes = Torvoza.Common.Dal.Commons.GetListSizeString(count, "", false);
-                    string Sizess = "";
+                    string sSumSizes = "";
                     for (int i = 1; i <= count; i++)
                     {
                         // Builds ", SUM(ISNULL(S1,0)) As S1, SUM(ISNULL(S2,0)) As S2" for two
                         // sizes. It collapses the one-row-per-size output of SizeColToRow into one
                         // row per goods, colour and long.
-                        Sizess = Sizess + string.Format(", SUM(ISNULL(S{0},0)) As S{0}", i.ToString());
+                        sSumSizes = sSumSizes + string.Format(", SUM(ISNULL(S{0},0)) As S{0}", i.ToString());
                     }
 
                     #region 创建临时表
@@ -605,7 +605,7 @@ namespace Torvoza.Kingshop.NewDal
                     sbSql.AppendLine("");
                     //收退货商品详细
                     sbSql.AppendLine("INSERT INTO [" + newTableName3 + "] (PureceiptGoodsID, ColorID, Long, " + sSizes + ")");
-                    sbSql.AppendLine("SELECT D.PureceiptGoodsID, C.ColorID, C.Long" + Sizess);
+                    sbSql.AppendLine("SELECT D.PureceiptGoodsID, C.ColorID, C.Long" + sSumSizes);
                     sbSql.AppendLine("FROM KS2_UnknownPuReceipt A");
                     sbSql.AppendLine("INNER JOIN KS2_UnknownPuReceiptGoods B ON A.UnknownPuReceiptID = B.UnknownPuReceiptID");
                     sbSql.AppendLine("INNER JOIN [" + rowTable + "] C ON B.AutoID = C.AutoID");
@@ -629,7 +629,7 @@ namespace Torvoza.Kingshop.NewDal
                     sbSql.AppendLine("");
                     //退供应商详细
                     sbSql.AppendLine("INSERT INTO [" + newTableName5 + "] (PuReceiptSSGoodsID, ColorID, Long, " + sSizes + ")");
-                    sbSql.AppendLine("SELECT D.PuReceiptSSGoodsID, C.ColorID, C.Long" + Sizess);
+                    sbSql.AppendLine("SELECT D.PuReceiptSSGoodsID, C.ColorID, C.Long" + sSumSizes);
                     sbSql.AppendLine("FROM KS2_UnknownPuReceipt A ");
                     sbSql.AppendLine("INNER JOIN KS2_UnknownPuReceiptGoods B ON A.UnknownPuReceiptID = B.UnknownPuReceiptID");
                     sbSql.AppendLine("INNER JOIN [" + rowTable + "] C ON B.AutoID = C.AutoID");
@@ -639,12 +639,12 @@ namespace Torvoza.Kingshop.NewDal
 
                     sbSql.AppendLine("");
 
-                    using (DbCommand cmdInertPu = db.GetSqlStringCommand(sbSql.ToString()))
+                    using (DbCommand cmdInsertPu = db.GetSqlStringCommand(sbSql.ToString()))
                     {
-                        cmdInertPu.Connection = conn;
-                        db.AddInParameter(cmdInertPu, "UnknownPuReceiptID", DbType.AnsiString, unknownPuReceiptID);
-                        db.AddInParameter(cmdInertPu, "Operator", DbType.AnsiString, userNo);
-                        cmdInertPu.ExecuteNonQuery();
+                        cmdInsertPu.Connection = conn;
+                        db.AddInParameter(cmdInsertPu, "UnknownPuReceiptID", DbType.AnsiString, unknownPuReceiptID);
+                        db.AddInParameter(cmdInsertPu, "Operator", DbType.AnsiString, userNo);
+                        cmdInsertPu.ExecuteNonQuery();
                     }
 
                     sbSql.Length = 0;
@@ -1147,8 +1147,8 @@ namespace Torvoza.Kingshop.NewDal
                     cmd.Connection = conn;
                     cmd.Transaction = tran;
                     db.AddInParameter(cmd, "RetailOrderID", DbType.AnsiString, retailOrderID);
-                    int changeed = ConvertService.ConvertToInt(cmd.ExecuteNonQuery());
-                    if (changeed == 0)
+                    int changed = ConvertService.ConvertToInt(cmd.ExecuteNonQuery());
+                    if (changed == 0)
                     {
                         tran.Rollback();
                         result.Code = -1;
