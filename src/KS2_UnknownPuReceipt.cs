@@ -1076,7 +1076,7 @@ namespace Torvoza.Kingshop.NewDal
                     cmd.Transaction = tran;
                     db.AddInParameter(cmd, "RetailOrderID", DbType.AnsiString, retailOrderID);
                     db.AddInParameter(cmd, "RenoticeID", DbType.AnsiString, renoticeID);
-                    int changed = ConvertService.ConvertToInt(cmd.ExecuteNonQuery());
+                    int changed = cmd.ExecuteNonQuery();
                     if (changed == 0)
                     {
                         tran.Rollback();
@@ -1098,7 +1098,7 @@ namespace Torvoza.Kingshop.NewDal
                     cmd.Transaction = tran;
                     db.AddInParameter(cmd, "RenoticeID", DbType.AnsiString, renoticeID);
                     db.AddInParameter(cmd, "UnknownPuReceiptID", DbType.AnsiString, unknownPuReceiptID);
-                    int changed = ConvertService.ConvertToInt(cmd.ExecuteNonQuery());
+                    int changed = cmd.ExecuteNonQuery();
                     if (changed == 0)
                     {
                         tran.Rollback();
@@ -1125,7 +1125,7 @@ namespace Torvoza.Kingshop.NewDal
                     db.AddInParameter(cmd, "RenoticeID", DbType.AnsiString, renoticeID);
                     db.AddInParameter(cmd, "RetailOrderID", DbType.AnsiString, retailOrderID);
                     db.AddInParameter(cmd, "PureceiptID", DbType.AnsiString, puReceiptID);
-                    int changed = ConvertService.ConvertToInt(cmd.ExecuteNonQuery());
+                    int changed = cmd.ExecuteNonQuery();
                     if (changed == 0)
                     {
                         tran.Rollback();
@@ -1147,7 +1147,7 @@ namespace Torvoza.Kingshop.NewDal
                     cmd.Connection = conn;
                     cmd.Transaction = tran;
                     db.AddInParameter(cmd, "RetailOrderID", DbType.AnsiString, retailOrderID);
-                    int changed = ConvertService.ConvertToInt(cmd.ExecuteNonQuery());
+                    int changed = cmd.ExecuteNonQuery();
                     if (changed == 0)
                     {
                         tran.Rollback();
@@ -1497,7 +1497,7 @@ namespace Torvoza.Kingshop.NewDal
                 using (DbCommand cmd = db.GetSqlStringCommand(sbSql.ToString()))
                 {
                     cmd.Connection = conn;
-                    int iChanged = ConvertService.ConvertToInt(cmd.ExecuteNonQuery());
+                    int iChanged = cmd.ExecuteNonQuery();
                     if (iChanged == 0)
                     {
                         result.Code = -1;
